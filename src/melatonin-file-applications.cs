@@ -1,4 +1,3 @@
-using Melatonin;
 using System;
 using System.Collections.Generic;
 using System.IO;
