@@ -84,7 +84,7 @@ namespace Melatonin {
             try {
               // Requests IDataObject by its IID so the result can be marshalled to the IDataObject
               // parameter of Invoke.
-              var iid = new Guid("0000010e-0000-0000-C000-000000000046");
+              var iid = typeof(IDataObject).GUID;
               IDataObject data;
               SHCreateDataObject(IntPtr.Zero, 1, new IntPtr[] { item }, IntPtr.Zero, ref iid, out data);
               try { handler.Invoke(data); }
